@@ -63,7 +63,8 @@ namespace RENRAVEL.Utils.SQLBackup.Stubs
             {
                 using (client)
                 {
-                    BinaryReader reader = new BinaryReader(client.GetStream());
+                    Stream stream = client.GetStream();
+                    BinaryReader reader = new BinaryReader(stream);
                     while (true)
                     {
                         MemoryStream message = new MemoryStream();
@@ -78,7 +79,7 @@ namespace RENRAVEL.Utils.SQLBackup.Stubs
                         message.Position = 0;
                         byte[] reply = header[0] == 0x12 ? PreloginReply : header[0] == 0x10 ? Login(message.ToArray()) : Execute(new BinaryReader(message));
                         byte[] packet = Join(new byte[] { 4, 1, (byte)((reply.Length + 8) >> 8), (byte)(reply.Length + 8), 0, 0, 0, 0 }, reply);
-                        client.GetStream().Write(packet, 0, packet.Length);
+                        stream.Write(packet, 0, packet.Length);
                     }
                 }
             }
@@ -96,8 +97,9 @@ namespace RENRAVEL.Utils.SQLBackup.Stubs
                 int b = message[i] ^ 0xA5;
                 message[i] = (byte)(b << 4 | b >> 4);
             }
-            if (field(40) != login || field(44) != password) return Error(18456, 14, "Login failed for user '{0}'.", field(40));
-            if (field(68).Length > 0 && !databases.ContainsKey(field(68))) return Error(4060, 11, "Cannot open database \"{0}\" requested by the login. The login failed.", field(68));
+            string user = field(40), database = field(68);
+            if (user != login || field(44) != password) return Error(18456, 14, "Login failed for user '{0}'.", user);
+            if (database.Length > 0 && !databases.ContainsKey(database)) return Error(4060, 11, "Cannot open database \"{0}\" requested by the login. The login failed.", database);
             string program = "Microsoft SQL Server";
             return Join(CollationChange, (byte)0xAD, (ushort)(10 + 2 * program.Length), new byte[] { 1, 0x74, 0, 0, 4, (byte)program.Length }, program, new byte[] { 0x0E, 0, 0x0F, 0xA0 }, Done(0));
         }
@@ -191,8 +193,9 @@ namespace RENRAVEL.Utils.SQLBackup.Stubs
             Func<string, string> value = group => resolve(match.Groups[group].Value);
             Func<int, string, Dictionary<string, string>> database = (number, format) =>
             {
-                if (!databases.ContainsKey(value("name"))) throw new SqlError(number, format, value("name"));
-                return databases[value("name")];
+                string name = value("name");
+                if (!databases.ContainsKey(name)) throw new SqlError(number, format, name);
+                return databases[name];
             };
             if (matches(@"USE (?<name>\S+)"))
             {
@@ -225,7 +228,8 @@ namespace RENRAVEL.Utils.SQLBackup.Stubs
                 Dictionary<string, string[]> files = NameMap<string[]>();
                 for (int i = 1; i < lines.Length; i++)
                 {
-                    files[lines[i].Split('\t')[0]] = lines[i].Split('\t');
+                    string[] file = lines[i].Split('\t');
+                    files[file[0]] = file;
                 }
                 if (!match.Groups["replace"].Success && databases.ContainsKey(name) && !string.Equals(lines[0], name, StringComparison.OrdinalIgnoreCase))
                 {
