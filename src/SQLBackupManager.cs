@@ -18,8 +18,8 @@ namespace RENRAVEL.Utils.SQLBackup
             // bracket-quoted instead; the path can be a parameter.
             oComm.CommandText = string.Format("BACKUP DATABASE {0} TO DISK = @backupPath WITH STATS, INIT, SKIP", QuoteIdentifier(databaseName));
             oComm.Parameters.AddWithValue("@backupPath", backupPath ?? string.Empty);
-            // Backups of large databases can exceed 120 seconds and then fail with a timeout.
-            oComm.CommandTimeout = 120;
+            // 0: no time limit, as backups of large databases can take hours.
+            oComm.CommandTimeout = 0;
             oComm.CommandType = System.Data.CommandType.Text;
             try
             {                  
@@ -48,13 +48,11 @@ namespace RENRAVEL.Utils.SQLBackup
             // exclusive access; it must run after USE MASTER, because the session itself must not
             // be inside the target database.
             sb.AppendLine(string.Format("ALTER DATABASE {0} SET RESTRICTED_USER WITH ROLLBACK IMMEDIATE", QuoteIdentifier(databaseName)));
-            // If RESTORE fails, the database can stay RESTRICTED_USER because the MULTI_USER line
-            // is not reached.
             sb.AppendLine(string.Format("RESTORE DATABASE {0} FROM DISK=@backupPath WITH RECOVERY", QuoteIdentifier(databaseName)));
             sb.AppendLine(string.Format("ALTER DATABASE {0} SET MULTI_USER", QuoteIdentifier(databaseName)));
             oComm.CommandText = sb.ToString();
             oComm.Parameters.AddWithValue("@backupPath", backupPath ?? string.Empty);
-            oComm.CommandTimeout = 120;
+            oComm.CommandTimeout = 0;
             oComm.CommandType = System.Data.CommandType.Text;
             try
             {
@@ -63,6 +61,7 @@ namespace RENRAVEL.Utils.SQLBackup
             }
             catch
             {
+                SetMultiUser(oComm, databaseName);
                 throw;
             }
             finally
@@ -92,7 +91,7 @@ namespace RENRAVEL.Utils.SQLBackup
             oComm.Parameters.AddWithValue("@backupFileName", backupFileName ?? string.Empty);
             oComm.Parameters.AddWithValue("@dataName", dataName ?? string.Empty);
             oComm.Parameters.AddWithValue("@logName", logName ?? string.Empty);
-            oComm.CommandTimeout = 120;
+            oComm.CommandTimeout = 0;
             oComm.CommandType = System.Data.CommandType.Text;
             try
             {
@@ -101,12 +100,30 @@ namespace RENRAVEL.Utils.SQLBackup
             }
             catch
             {
+                SetMultiUser(oComm, databaseName);
                 throw;
             }
             finally
             {
                 if (oConn.State != System.Data.ConnectionState.Closed) oConn.Close();
                 oConn.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Runs the MULTI_USER line that a failed RESTORE never reached; the first error stays the
+        /// caller's.
+        /// </summary>
+        private static void SetMultiUser(SqlCommand oComm, string databaseName)
+        {
+            if (oComm.Connection.State != System.Data.ConnectionState.Open) return;
+            oComm.CommandText = string.Format("ALTER DATABASE {0} SET MULTI_USER", QuoteIdentifier(databaseName));
+            try
+            {
+                oComm.ExecuteNonQuery();
+            }
+            catch (SqlException)
+            {
             }
         }
 

@@ -12,6 +12,7 @@ namespace RENRAVEL.Utils.SQLBackup.Tests
     public class SQLBackupManagerTests
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly SqlServerStandIn server;
         private readonly SQLServerInfo serverInfo;
         private readonly SQLBackupManager manager = new SQLBackupManager();
 
@@ -21,7 +22,7 @@ namespace RENRAVEL.Utils.SQLBackup.Tests
             File.WriteAllText(Data("POPSR.mdf"), "popsr data");
             File.WriteAllText(Data("POPSR_log.ldf"), "popsr log");
             File.WriteAllText(Data("copy.mdf"), "copy data");
-            SqlServerStandIn server = new SqlServerStandIn(0, folder, "backup", "s3cret");
+            server = new SqlServerStandIn(0, folder, "backup", "s3cret");
             serverInfo = new SQLServerInfo("127.0.0.1," + server.Port, "backup", "master", "s3cret");
         }
 
@@ -65,8 +66,10 @@ namespace RENRAVEL.Utils.SQLBackup.Tests
             Assert.Contains("Processing Error", output.ToString());
             manager.BackupDatabase(serverInfo, Data("popsr.bak"), "POPSR");
             Assert.Equal(3154, Number(() => manager.RestoreDatabase(serverInfo, Data("popsr.bak"), "copy")));
+            Assert.Empty(server.Restricted);
             manager.BackupDatabase(serverInfo, Data("copy.bak"), "copy");
             Assert.Equal(3234, Number(() => manager.duplicateDatabase(serverInfo, Data("copy.bak"), "copy", Data("a.mdf"), Data("a.ldf"))));
+            Assert.Empty(server.Restricted);
             Assert.Equal(18456, Number(() => manager.BackupDatabase(new SQLServerInfo(serverInfo.DataSource, "backup", "master", "wrong"), Data("x.bak"), "POPSR")));
         }
     }

@@ -23,6 +23,7 @@ namespace RENRAVEL.Utils.SQLBackup.Stubs
         private readonly string password;
         // Database name -> (logical file name -> path).
         private readonly Dictionary<string, Dictionary<string, string>> databases = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+        public readonly HashSet<string> Restricted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public int Port
         {
@@ -97,9 +98,8 @@ namespace RENRAVEL.Utils.SQLBackup.Stubs
                 int b = message[i] ^ 0xA5;
                 message[i] = (byte)(b << 4 | b >> 4);
             }
-            string user = field(40), database = field(68);
+            string user = field(40);
             if (user != login || field(44) != password) return Error(18456, 14, "Login failed for user '{0}'.", user);
-            if (database.Length > 0 && !databases.ContainsKey(database)) return Error(4060, 11, "Cannot open database \"{0}\" requested by the login. The login failed.", database);
             string program = "Microsoft SQL Server";
             return Join(CollationChange, (byte)0xAD, (ushort)(10 + 2 * program.Length), new byte[] { 1, 0x74, 0, 0, 4, (byte)program.Length }, program, new byte[] { 0x0E, 0, 0x0F, 0xA0 }, Done(0));
         }
@@ -201,9 +201,11 @@ namespace RENRAVEL.Utils.SQLBackup.Stubs
             {
                 database(911, Missing);
             }
-            else if (matches(@"ALTER DATABASE (?<name>\S+) SET (RESTRICTED_USER WITH ROLLBACK IMMEDIATE|MULTI_USER)"))
+            else if (matches(@"ALTER DATABASE (?<name>\S+) SET (?<mode>RESTRICTED_USER WITH ROLLBACK IMMEDIATE|MULTI_USER)"))
             {
                 database(5011, "User does not have permission to alter database '{0}', the database does not exist, or the database is not in a state that allows access checks.");
+                if (match.Groups["mode"].Value == "MULTI_USER") Restricted.Remove(value("name"));
+                else Restricted.Add(value("name"));
             }
             else if (matches(@"BACKUP DATABASE (?<name>\S+) TO DISK = (?<path>\S+) WITH STATS , INIT , SKIP"))
             {
