@@ -111,9 +111,7 @@ namespace RENRAVEL.Utils.SQLBackup
                 }
                 else
                 {
-                    DateTime result = resultDateTime;
-                    DateTime current = dateTime[indexCount];
-                    if (result.CompareTo(current) > 0)
+                    if (resultDateTime.CompareTo(dateTime[indexCount]) > 0)
                     {
                         indexResult = indexCount;
                         resultDateTime = dateTime[indexCount];
