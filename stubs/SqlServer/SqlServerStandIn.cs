@@ -201,11 +201,11 @@ namespace RENRAVEL.Utils.SQLBackup.Stubs
             {
                 database(911, Missing);
             }
-            else if (matches(@"ALTER DATABASE (?<name>\S+) SET (?<mode>RESTRICTED_USER WITH ROLLBACK IMMEDIATE|MULTI_USER)"))
+            else if (matches(@"ALTER DATABASE (?<name>\S+) SET ((?<restricted>RESTRICTED_USER WITH ROLLBACK IMMEDIATE)|MULTI_USER)"))
             {
                 database(5011, "User does not have permission to alter database '{0}', the database does not exist, or the database is not in a state that allows access checks.");
-                if (match.Groups["mode"].Value == "MULTI_USER") Restricted.Remove(value("name"));
-                else Restricted.Add(value("name"));
+                if (match.Groups["restricted"].Success) Restricted.Add(value("name"));
+                else Restricted.Remove(value("name"));
             }
             else if (matches(@"BACKUP DATABASE (?<name>\S+) TO DISK = (?<path>\S+) WITH STATS , INIT , SKIP"))
             {
